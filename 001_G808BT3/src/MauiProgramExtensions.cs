@@ -1,0 +1,25 @@
+using CommunityToolkit.Maui;
+using Microsoft.Extensions.Logging;
+using Microsoft.Maui.Controls.Hosting;
+using Microsoft.Maui.Hosting;
+
+namespace G808BT3
+{
+    public static class MauiProgramExtensions
+    {
+        /// <summary>
+        /// Registers the App type, the two OpenSans font aliases and the CommunityToolkit, then
+        /// returns the same builder so calls can be chained.
+        /// </summary>
+        public static MauiAppBuilder UseSharedMauiApp(this MauiAppBuilder builder)
+        {
+            builder.UseMauiApp<App>().ConfigureFonts(fonts =>
+                {
+                  fonts.AddFont("OpenSans-Regular.ttf", "OpenSansRegular");
+                  fonts.AddFont("OpenSans-Semibold.ttf", "OpenSansSemibold");
+                }).UseMauiCommunityToolkit();
+
+          return builder;
+        }
+    }
+}
