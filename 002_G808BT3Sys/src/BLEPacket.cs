@@ -1,8 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
-using ISerialMAUI;
-using static ISerialMAUI.ISerialMP;
+using ISerialMP;
 
 namespace G808BT3Sys
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using G808BT3Sys;
-using ISerialMAUI;
 
 namespace G808BT3Sys
 {

@@ -131,10 +131,9 @@ namespace G808BT3Sys
                                 Settings.Celcius_nFahrenheit = Convert.ToBoolean(tempSetting & 0xF);
                                 //High 4 bits are the selected tank
                                 SelectedTankPointer = tempSetting >> 4;
-                                // A tank index above Channels falls back to 0. A value equal to
-                                // Channels is let through.
+                                // A tank index of Channels or above falls back to 0.
                                 SelectedTankPointer = (SelectedTankPointer < 0)? 0: SelectedTankPointer;
-                                SelectedTankPointer = (SelectedTankPointer > Channels)? 0: SelectedTankPointer;
+                                SelectedTankPointer = (SelectedTankPointer >= Channels)? 0: SelectedTankPointer;
                                 SerialNumber = b.GetInt32();
                                 //Get alarms
                                 for(int i =0; i < Channels; i++){
@@ -324,7 +323,7 @@ namespace G808BT3Sys
                                                     foreach(byte[] bin in bins)
                                                     {
                                                         var pbb = new ByteBuffer(bin);
-                                                        Calibration.Point p;
+                                                        Calibration.Point p = new Calibration.Point();
                                                         p.Value = pbb.GetFloat();
                                                         // The display text drops the decimal separator and
                                                         // is padded to 4 characters. For example, 1.5 with

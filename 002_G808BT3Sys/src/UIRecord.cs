@@ -4,7 +4,6 @@ using System.Linq;
 using ISerialMP;
 using ISerialMP.Interop.NativeBLE;
 using ISerialMP.Interop.NativeHID;
-using Microsoft.Maui.Controls;
 
 using System.ComponentModel;
 using System.Runtime.CompilerServices;

@@ -32,6 +32,14 @@ namespace G808BT3Sys
 
 
         /// <summary>
+        /// Seeded 0xFFFFFFFF, the start of G800Firmware's image CRC chain.
+        /// </summary>
+        public static UInt32 CRC32_Ethernet(byte[] data)
+        {
+            return CRC32_Ethernet(data, 0xFFFFFFFF);
+        }
+
+        /// <summary>
         /// Uses the Ethernet polynomial without reflection.
         /// </summary>
         public static UInt32 CRC32_Ethernet(byte[] data, UInt32 firstCRC)
