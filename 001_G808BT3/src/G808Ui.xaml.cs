@@ -1,4 +1,3 @@
-using ISerialMAUI;
 using ISerialMP;
 using G808BT3Sys;
 namespace G808BT3;
@@ -77,6 +76,7 @@ public partial class G808Ui : ContentView, IGauge
         
  
         saveButton.Clicked += SaveButton_Clicked;
+        reloadButton.Clicked += ReloadButton_Clicked;
         settingsView.SetPointsChanged += sliderUpdated;
     }
     public G808Ui(G800Gauge gauge_)
@@ -108,6 +108,7 @@ public partial class G808Ui : ContentView, IGauge
         }
 
         saveButton.Clicked += SaveButton_Clicked;
+        reloadButton.Clicked += ReloadButton_Clicked;
         settingsView.SetPointsChanged += sliderUpdated;
     }
     protected void sliderUpdated()
@@ -275,6 +276,21 @@ public partial class G808Ui : ContentView, IGauge
         MainPage.Page?.DisplayAlertAsync("Save Dialog", s, "OK");
 
 
+    }
+    /// <summary>
+    /// Reads the gauge's configuration again, dropping the edits shown.
+    /// </summary>
+    async private void ReloadButton_Clicked(object? sender, EventArgs e)
+    {
+        if (await Gauge.Open())
+        {
+            settingsView.Settings = Gauge.Settings;
+            settingsView.UpdateSetpoints((selectedTank?.ID ?? 1) - 1);
+        }
+        else
+        {
+            MainPage.Page?.DisplayAlertAsync("Reload Dialog", "No response", "OK");
+        }
     }
     async private void Port_ConnectionChanged(object? sender, OperationResult r)
     {

@@ -1,7 +1,6 @@
 namespace G808BT3;
 using CommunityToolkit.Maui.Extensions;
 using G808BT3Sys;
-using ISerialMAUI;
 using ISerialMP;
 
 public partial class G808UiWide : ContentView, IGauge

@@ -1,6 +1,5 @@
 namespace G808BT3;
 using G808BT3Sys;
-using ISerialMAUI;
 using ISerialMP;
 
 public partial class G812Ui : ContentView, IGauge

@@ -1,6 +1,3 @@
-using ES_Common;
-using ISerialM;
-using ISerialMAUI;
 using ISerialMP;
 using G808BT3Sys;
 

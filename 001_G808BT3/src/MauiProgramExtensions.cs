@@ -18,6 +18,7 @@ namespace G808BT3
                   fonts.AddFont("OpenSans-Regular.ttf", "OpenSansRegular");
                   fonts.AddFont("OpenSans-Semibold.ttf", "OpenSansSemibold");
                 }).UseMauiCommunityToolkit();
+          builder.Services.AddSingleton(FilePicker.Default);
 
           return builder;
         }

@@ -1,18 +1,9 @@
-using ES_Common;
-using ISerialM.Device.Gauge;
-using ISerialMAUI;
-using CommunityToolkit.Maui.Core;
-using CommunityToolkit.Maui.Storage;
 using CommunityToolkit.Maui.Extensions;
 using Microsoft.Maui.Graphics.Platform;
-using ISerialM;
 using G808BT3Sys;
-using Microsoft.UI.Xaml;
 using ISerialMP.Interop;
-using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls; 
 using Microsoft.Extensions.DependencyInjection;
-using SharedC;
 
 
 namespace G808BT3;
