@@ -1,5 +1,5 @@
 // Stand-in for the part of a MAUI platform that the app needs: a UI thread with its
-// synchronization context, the dispatcher, MainThread, and IPlatformApplication.
+// synchronization context, the dispatcher, MainThread, named font sizes and IPlatformApplication.
 using System.Collections.Concurrent;
 using System.Reflection;
 using Microsoft.Maui.Dispatching;
@@ -69,6 +69,9 @@ public static class HostPlatform
     static HostPlatform()
     {
         DispatcherProvider.SetCurrent(new UiDispatcherProvider());
+#pragma warning disable CS0612, CS0618 // Named font sizes ("Medium") are still looked up through this service.
+        DependencyService.RegisterSingleton<Microsoft.Maui.Controls.Internals.IFontNamedSizeService>(new FontNamedSizes());
+#pragma warning restore CS0612, CS0618
         // MainThread has no implementation on plain net10.0; the platform sets its own.
         typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.NonPublic | BindingFlags.Static)!
             .Invoke(null, [() => Ui.Thread == Thread.CurrentThread, (Action<Action>)(a => Ui.Post(_ => a(), null))]);
@@ -114,6 +117,20 @@ public static class HostPlatform
         return (string.IsNullOrEmpty(own) ? [] : new[] { own })
             .Concat(((IVisualTreeElement)element).GetVisualChildren().OfType<Element>().SelectMany(VisibleTexts));
     }
+
+#pragma warning disable CS0612, CS0618
+    private class FontNamedSizes : Microsoft.Maui.Controls.Internals.IFontNamedSizeService
+    {
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+        {
+            NamedSize.Micro => 10,
+            NamedSize.Small or NamedSize.Caption => 12,
+            NamedSize.Medium or NamedSize.Body or NamedSize.Subtitle => 16,
+            NamedSize.Large or NamedSize.Title => 22,
+            _ => 14,
+        };
+    }
+#pragma warning restore CS0612, CS0618
 
     private class UiDispatcherProvider : IDispatcherProvider
     {

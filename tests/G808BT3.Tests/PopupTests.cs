@@ -7,8 +7,6 @@ namespace G808BT3.Tests;
 
 public class PopupTests
 {
-    public static SimulatedGauge G808() => new("G808", 2) { Serial = 808 };
-
     private class FilePicker(string? path) : IFilePicker
     {
         public Task<FileResult?> PickAsync(PickOptions? options = null) =>
