@@ -368,28 +368,30 @@ public class SimulatedGauge
         return "SLICE,OK";
     }
 
-    private string flash(ByteBuffer? b)
+    /// <summary>
+    /// The flash region a FLASH or VERIFY frame names (address, CRC, size); null when the frame is
+    /// bad or the region lies outside the flash.
+    /// </summary>
+    private (int offset, uint crc, int size)? region(ByteBuffer? b)
     {
-        if (b == null || b.Count != 12) return "FLASH,ERR";
+        if (b == null || b.Count != 12) return null;
         long offset = b.GetUInt32() - (long)FlashBase;
         uint crc = b.GetUInt32();
         int size = b.GetInt32();
+        return offset >= 0 && offset + size <= Flash.Length ? ((int)offset, crc, size) : null;
+    }
+
+    private string flash(ByteBuffer? b)
+    {
         byte[] sector = slices.Values.SelectMany(s => s).ToArray();
         slices.Clear();
-        if (sector.Length != size || Crc(sector) != crc || offset < 0 || offset + size > Flash.Length) return "FLASH,ERR";
-        sector.CopyTo(Flash, offset);
+        if (region(b) is not { } r || sector.Length != r.size || Crc(sector) != r.crc) return "FLASH,ERR";
+        sector.CopyTo(Flash, r.offset);
         return "FLASH,OK";
     }
 
-    private string verify(ByteBuffer? b)
-    {
-        if (b == null || b.Count != 12) return "VERIFY,ERR";
-        long offset = b.GetUInt32() - (long)FlashBase;
-        uint crc = b.GetUInt32();
-        int size = b.GetInt32();
-        bool ok = offset >= 0 && offset + size <= Flash.Length && Crc(Flash.Skip((int)offset).Take(size)) == crc;
-        return ok ? "VERIFY,OK" : "VERIFY,ERR";
-    }
+    private string verify(ByteBuffer? b) =>
+        region(b) is { } r && Crc(Flash.Skip(r.offset).Take(r.size)) == r.crc ? "VERIFY,OK" : "VERIFY,ERR";
 
     private string mainApp()
     {

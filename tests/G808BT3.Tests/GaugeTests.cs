@@ -6,14 +6,6 @@ namespace G808BT3.Tests;
 
 public class GaugeTests
 {
-    private static SimulatedGauge gauge()
-    {
-        var g = new SimulatedGauge("G808", 2) { Serial = 4242, SelectedTank = 1, Fahrenheit = true };
-        g.Tanks[0] = new SimulatedTank { Volume = 10f, Level = 400, Units = 1, LevelMode = 2, Reset = 100, Warning = 200, Overflow = 300, TemperatureAlarm = -500, ResetAbove = true };
-        g.Tanks[1] = new SimulatedTank { Volume = 20f, Level = 90, Units = 3, LevelMode = 2, Reset = 110, Warning = 210, Overflow = 310, TemperatureAlarm = 4000, OverflowAbove = true };
-        return g;
-    }
-
     private static async Task<G800Gauge> session(SimulatedGauge g)
     {
         var port = new SimulatedPort(g, IType.SERIAL);
@@ -24,7 +16,11 @@ public class GaugeTests
     [Fact]
     public async Task S6_OpenAndPollAGaugeSession()
     {
-        SimulatedGauge g = gauge();
+        SimulatedGauge g = Gauges.G808();
+        g.SelectedTank = 1;
+        g.Fahrenheit = true;
+        g.Tanks[1].ResetAbove = true;
+        g.Tanks[0].TemperatureAlarm = -500;
         G800Gauge session = await GaugeTests.session(g);
         var packets = new List<RTPacketV1>();
         session.RTUpdateReceived += (_, p) => { lock (packets) packets.Add(p); };
@@ -34,11 +30,11 @@ public class GaugeTests
         Assert.Equal(2, session.Channels);
         Assert.True(session.Settings.Celcius_nFahrenheit);
         Assert.Equal(1, session.SelectedTankPointer);
-        Assert.Equal(4242, session.SerialNumber);
-        Assert.Equal([100, 200, 300, -500], new[] { session.Settings.Alarms[0].Reset, session.Settings.Alarms[0].Warning, session.Settings.Alarms[0].Overflow, session.Settings.Alarms[0].Temperature });
-        Assert.Equal([1, 0, 2, 0], new[] { session.Settings.ResetEdge, session.Settings.WarningEdge, session.Settings.ShutdownEdge, session.Settings.TemperatureEdge });
+        Assert.Equal(808, session.SerialNumber);
+        Assert.Equal([50, 700, 900, -500], new[] { session.Settings.Alarms[0].Reset, session.Settings.Alarms[0].Warning, session.Settings.Alarms[0].Overflow, session.Settings.Alarms[0].Temperature });
+        Assert.Equal([2, 3, 3, 3], new[] { session.Settings.ResetEdge, session.Settings.WarningEdge, session.Settings.ShutdownEdge, session.Settings.TemperatureEdge });
         await Wait.Until(() => { lock (packets) return packets.Count > 0; });
-        Assert.Equal(20f, packets[0].Volume[1]);
+        Assert.Equal(40f, packets[0].Volume[1]);
 
         session.ResetPointer = 11;
         session.WarningPointer = 22;
@@ -81,20 +77,20 @@ public class GaugeTests
     [Fact]
     public async Task S7_SaveSettings()
     {
-        SimulatedGauge g = gauge();
+        SimulatedGauge g = Gauges.G808();
         G800Gauge session = await GaugeTests.session(g);
         Assert.True(await session.Open());
         session.Settings.Alarms[1].Warning = 777;
         session.Settings.Alarms[1].Temperature = -1200;
-        session.Settings.WarningEdgeAbove[1] = true;
-        session.Settings.Celcius_nFahrenheit = false;
+        session.Settings.WarningEdgeAbove[1] = false;
+        session.Settings.Celcius_nFahrenheit = true;
         session.SaveKey.Value = 0x00FF;
 
         Assert.Equal("CFG,OK", await session.SaveSettings());
         Assert.Equal(777, g.Tanks[1].Warning);
         Assert.Equal(-1200, g.Tanks[1].TemperatureAlarm);
-        Assert.True(g.Tanks[1].WarningAbove);
-        Assert.False(g.Fahrenheit);
+        Assert.False(g.Tanks[1].WarningAbove);
+        Assert.True(g.Fahrenheit);
         Assert.Equal(0x00FF, g.SaveKey);
 
         g.Silent = true;
@@ -111,7 +107,7 @@ public class GaugeTests
     [Fact]
     public async Task S8_ReadCalibrationTable()
     {
-        SimulatedGauge g = gauge();
+        SimulatedGauge g = Gauges.G808();
         g.Tanks[1].Table = table(200);
         G800Gauge session = await GaugeTests.session(g);
         var reports = new List<(double progress, string text)>();
@@ -144,7 +140,7 @@ public class GaugeTests
     [Fact]
     public async Task S9_WriteCalibration()
     {
-        SimulatedGauge g = gauge();
+        SimulatedGauge g = Gauges.G808();
         G800Gauge session = await GaugeTests.session(g);
         session.SaveKey.Value = 0x1234;
         var cal = new Calibration();
@@ -177,7 +173,7 @@ public class GaugeTests
 
     private static async Task<(List<G800Firmware.UpdateMessage> events, SimulatedGauge g)> flash(byte[] image, IType portType)
     {
-        var g = gauge();
+        var g = Gauges.G808();
         var firmware = await G800Firmware.Make(new MemoryStream(image));
         var events = new List<G800Firmware.UpdateMessage>();
         firmware.UpdateEvent += (_, m) => events.Add(m);

@@ -1,6 +1,22 @@
 using ISerialMP;
+using ISerialMP.Simulation;
 
 namespace G808BT3.Tests;
+
+public static class Gauges
+{
+    /// <summary>
+    /// A G808 with two tanks: 25 us_gal at 100 counts in quarter inches, and 40 liters at 300
+    /// counts in thirds, the second past its rising warning setpoint.
+    /// </summary>
+    public static SimulatedGauge G808()
+    {
+        var g = new SimulatedGauge("G808", 2) { Serial = 808, AvailableLogs = 5 };
+        g.Tanks[0] = new SimulatedTank { Volume = 25f, Level = 100, LevelMode = 2, Units = 1, Temperature = 2150, Reset = 50, Warning = 700, Overflow = 900, TemperatureAlarm = 6000, WarningAbove = true, OverflowAbove = true, TemperatureAbove = true };
+        g.Tanks[1] = new SimulatedTank { Volume = 40f, Level = 300, LevelMode = 3, BarState = 1, Units = 3, Reset = 60, Warning = 250, Overflow = 800, TemperatureAlarm = 3000, WarningAbove = true, OverflowAbove = true, TemperatureAbove = true };
+        return g;
+    }
+}
 
 public static class Wait
 {

@@ -2,6 +2,7 @@ using G808BT3Sys;
 using ISerialMP;
 using ISerialMP.Simulation;
 using static G808BT3.Tests.AppHarness;
+using static G808BT3.Tests.Gauges;
 
 namespace G808BT3.Tests;
 
