@@ -8,8 +8,8 @@ namespace G808BT3
     public static class MauiProgramExtensions
     {
         /// <summary>
-        /// Registers the App type, the two OpenSans font aliases and the CommunityToolkit, then
-        /// returns the same builder so calls can be chained.
+        /// Registers the App type, the two OpenSans font aliases, the CommunityToolkit and the
+        /// platform's file picker, then returns the same builder so calls can be chained.
         /// </summary>
         public static MauiAppBuilder UseSharedMauiApp(this MauiAppBuilder builder)
         {
