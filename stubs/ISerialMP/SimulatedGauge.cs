@@ -87,8 +87,12 @@ public class SimulatedGauge
     public bool Silent { get; set; }
     public bool InBootloader { get; set; }
     public byte[] Flash { get; } = Enumerable.Repeat((byte)0xFF, 0x40000).ToArray();
+    private readonly List<string> received = [];
     /// <summary>Every command line received, in order.</summary>
-    public List<string> Received { get; } = [];
+    public IReadOnlyList<string> Received
+    {
+        get { lock (gate) return received.ToArray(); }
+    }
 
     public SimulatedGauge(string product, int channels, IType link = IType.TYPE_BLE)
     {
@@ -151,7 +155,7 @@ public class SimulatedGauge
             lock (gate)
             {
                 if (Silent) continue;
-                Received.Add(line);
+                received.Add(line);
                 reply.Append(answer(line)).Append('\r');
             }
         }
