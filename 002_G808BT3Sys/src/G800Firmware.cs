@@ -91,7 +91,7 @@ namespace G808BT3Sys
             }
             Sectors = sectors;
             // The whole-image CRC is chained over every slice in address order, starting from
-            // 0xFFFFFFFF. It is computed before Flash reverses the sector list.
+            // 0xFFFFFFFF.
             uint total_slicecrc = 0xFFFFFFFF;
             for(int s=0; s < Sectors.Count; s++)
             {
@@ -123,7 +123,7 @@ namespace G808BT3Sys
 
         public async Task Flash(ISerialMP.ISerial port)
         {
-          
+          progress = 0;
           port.LogEvent += this.Port_LogEvent;
           await Task.Run(async () =>
           {
@@ -147,20 +147,19 @@ namespace G808BT3Sys
                     {
                         progress++;
                         writeLogLine(resp.String);
-                        ok_to_continue = true;
-                        if (resp.String.Contains("OK"))
+                        ok_to_continue = resp.String.Contains("OK");
+                        if (ok_to_continue)
                         {
                             string pline = "";
                             uint baseAddress = Sectors[0].Address;
-                            // Sectors are written highest address first. The base address is
-                            // captured beforehand, because Reverse changes the list in place and a
-                            // second Flash call would write in the opposite order.
-                            Sectors.Reverse();
-                            int sectorN = Sectors.Count;
-                            for (int j=0; j < Sectors.Count && ok_to_continue; j++)
+                            // Sectors are written highest address first, from a reversed copy, so
+                            // Sectors keeps address order for a later Flash call.
+                            List<Sector> sectors = Enumerable.Reverse(Sectors).ToList();
+                            int sectorN = sectors.Count;
+                            for (int j=0; j < sectors.Count && ok_to_continue; j++)
                             {
                                 
-                                Sector sector = Sectors[j];
+                                Sector sector = sectors[j];
                                 writeLogLine($"{Environment.NewLine} Sector {sectorN} : {sector.Address.ToString("X8")}");
                                 for (int i = 0; i < sector.Slices.Count & ok_to_continue; i++)
                                 {
@@ -284,6 +283,8 @@ namespace G808BT3Sys
             }
             
           });
+          // Also closes the port on the paths above that end without closing it.
+          port.Close();
           port.LogEvent -= this.Port_LogEvent;
         }
 

@@ -170,8 +170,8 @@ namespace G808BT3Sys
                 }
             }else{
                 onLogMessage("No response to configuration request\r");
-                 // Blocks the calling thread for 500 ms even though the method is async.
-                 Thread.Sleep(500);
+                 // Waits 500 ms without blocking the calling thread.
+                 await Task.Delay(500);
             }
             return false;
         }
@@ -284,9 +284,9 @@ namespace G808BT3Sys
                                 int fmtIndex = c.Header.decPoint >= FloatDisplayFormat.Length? 0 : c.Header.decPoint;
                                 string fmt = FloatDisplayFormat[fmtIndex];
 
-                                // Integer division: for 200 points, 200/80 + 1 = 3 steps, with the
-                                // header counted as the first.
-                                double stepsToGo =  c.Header.length/80 +1;
+                                // One step per block of up to 80 points, rounded up: for 200 points,
+                                // 3 blocks + 1 = 4 steps, with the header counted as the first.
+                                double stepsToGo =  Math.Ceiling(c.Header.length/80.0) +1;
                                 double progress = 1f;
                                 callback(progress++ / stepsToGo, "");
 
@@ -345,8 +345,8 @@ namespace G808BT3Sys
                                     }else{
                                         ex = "CalPt no response";
                                     }
-                                    // A failed block does not advance gotten, so the same block is
-                                    // requested again. This loop has no retry limit.
+                                    // A block with no response ends the read, and the short table is
+                                    // returned with a warning.
                                     if(ansH.Result){
                                         total -= toGet;
                                         gotten += toGet;
@@ -354,6 +354,7 @@ namespace G808BT3Sys
                                         ex = gotten + " "+ ansH.String;
                                     }else{
                                         ex = "No response";
+                                        break;
                                     }
                                 }
                                 cal = c;
@@ -401,7 +402,7 @@ namespace G808BT3Sys
             if(cal != null)
             {
                 //number of bins and the number of steps(includes the header)
-                int totalSteps = (cal.Points.Count / 40) +1;
+                int totalSteps = (int)Math.Ceiling(cal.Points.Count / 40.0) +1;
                 int accSteps = 0;
 
                 ByteBuffer header = new ByteBuffer($"AT+CALHEAD=");
@@ -479,7 +480,12 @@ namespace G808BT3Sys
                 }
                 if(continueSequence){
                     ans = await ReadLine($"AT+CALWR={index}\r",500);
-                    callback(1f, "");
+                    continueSequence = ans.Result && ans.String.Contains("OK");
+                    if(continueSequence){
+                        callback(1f, "");
+                    }else{
+                        ex = "No CALWR Ack, Aborted";
+                    }
                 }
             }else{
                 ex = "Nothing to send, table is null";
@@ -514,26 +520,31 @@ namespace G808BT3Sys
                             }catch{
                                 ans = new OperationResult(false, "catch");
                             }finally{
-                                if(!ans.Result){
-                                    ans = await port.ReadLine(timeout);
-                                    if(ans.Result)
-                                    {
-                                        skipUpdate = 2;
-                                        var parts = ans.String.Split(',');
-
-                                        //Sometimes it's an RT packet response
-                                        if(parts.Length > 1 && parts[0].Equals("STA"))
+                                // The late read may throw too; the lock is released either way.
+                                try{
+                                    if(!ans.Result){
+                                        ans = await port.ReadLine(timeout);
+                                        if(ans.Result)
                                         {
-                                            
-                                            ByteBuffer bt = new ByteBuffer(parts[1]);
-                                            if(bt.FromB64() && (Channels * rtPacketSize) + 16 >= bt.Count)
+                                            skipUpdate = 2;
+                                            var parts = ans.String.Split(',');
+
+                                            //Sometimes it's an RT packet response
+                                            if(parts.Length > 1 && parts[0].Equals("STA"))
                                             {
-                                                RTPacketV1 p = new RTPacketV1(bt, Channels);
-                                                onRTUpdateReceived(p);
+                                                
+                                                ByteBuffer bt = new ByteBuffer(parts[1]);
+                                                if(bt.FromB64() && (Channels * rtPacketSize) + 16 >= bt.Count)
+                                                {
+                                                    RTPacketV1 p = new RTPacketV1(bt, Channels);
+                                                    onRTUpdateReceived(p);
+                                                }
                                             }
+                                            
                                         }
-                                        
                                     }
+                                }catch{
+                                    ans = new OperationResult(false, "catch");
                                 }
                                 timed_out = !ans.Result;
                                 portLock.Release();
@@ -612,7 +623,12 @@ namespace G808BT3Sys
                         if(sw.ElapsedMilliseconds >= 500 || scheduleForcedUpdate)
                         {
                             if(skipUpdate < 1){
-                                await getRTUpdate();
+                                // A failed poll is logged and the loop goes on polling.
+                                try{
+                                    await getRTUpdate();
+                                }catch(Exception ex){
+                                    onLogMessage(ex.Message+Environment.NewLine);
+                                }
                             }else{
                                 skipUpdate--;
                             }

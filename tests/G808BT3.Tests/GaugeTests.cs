@@ -48,6 +48,15 @@ public class GaugeTests
         await Wait.Until(() => g.Received.Count > polls + 1);
         Assert.Equal(1, g.OverrideCounts[1]);
 
+        // A status reply too short for the session's two channels does not stop the polling.
+        SimulatedTank[] tanks = g.Tanks;
+        g.Tanks = [tanks[0]];
+        polls = g.Received.Count;
+        await Wait.Until(() => g.Received.Count > polls);
+        g.Tanks = tanks;
+        int seen = packets.Count;
+        await Wait.Until(() => { lock (packets) return packets.Count > seen; });
+
         await session.Close();
         Assert.Equal("AT+DISC", g.Received.Last());
         Assert.False(session.port.IsOpen);
@@ -63,6 +72,19 @@ public class GaugeTests
         Assert.True(await clamped.Open());
         Assert.Equal(0, clamped.SelectedTankPointer);
         await clamped.Close();
+
+        // A link that drops during a command fails it, and the next command still gets the port.
+        var dropping = new DroppingPort { Dropped = true };
+        G800Gauge dropped = new G800Gauge(dropping, "G808_1");
+        Assert.False(await dropped.Open());
+        dropping.Dropped = false;
+        Assert.Equal("No response", await dropped.SaveSettings().WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    private class DroppingPort : ScriptedPort
+    {
+        public bool Dropped { get; set; }
+        public override Task<OperationResult> ReadLine(uint timeout) => Dropped ? throw new IOException("Link dropped") : base.ReadLine(timeout);
     }
 
     [Theory]
@@ -124,6 +146,15 @@ public class GaugeTests
         reports.Clear();
         Assert.Null(await session.ReadCalibrationTable(2, (p, t) => reports.Add((p, t))));
         Assert.Equal(-1, reports.Single().progress);
+
+        // A gauge that falls silent after the header gives back the table it sent, with a warning.
+        var header = new ByteBuffer(new byte[50]);
+        header[6] = 100;
+        header.ToBase64();
+        reports.Clear();
+        Calibration partial = await new G800Gauge(new ScriptedPort("CALHEAD," + header), "G808_1").ReadCalibrationTable(0, (p, t) => reports.Add((p, t))).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Empty(partial.Points);
+        Assert.Equal((-1, "Incomplete table, expected 100 entries, received 0"), reports.Last());
     }
 
     [Theory]
@@ -164,6 +195,11 @@ public class GaugeTests
         Assert.Equal(0x1234, g.SaveKey);
         Assert.Equal(1.0, reports.Last());
 
+        // A commit the gauge refuses is reported as a failure.
+        reports.Clear();
+        await new G800Gauge(new ScriptedPort(["CALHEAD,AAAAAA==", .. Enumerable.Repeat("CALPT,OK", 3), "CALWR,ERR"]), "G808_1").WriteCalibration(0, cal, (p, _) => reports.Add(p));
+        Assert.Equal(-1.0, reports.Last());
+
         g.Silent = true;
         reports.Clear();
         await session.WriteCalibration(1, cal, (p, _) => reports.Add(p));
@@ -171,14 +207,20 @@ public class GaugeTests
         Assert.Empty(g.Tanks[1].Table.Points);
     }
 
+    private static async Task<List<G800Firmware.UpdateMessage>> flash(G800Firmware firmware, ISerial port)
+    {
+        var events = new List<G800Firmware.UpdateMessage>();
+        EventHandler<G800Firmware.UpdateMessage> add = (_, m) => events.Add(m);
+        firmware.UpdateEvent += add;
+        await firmware.Flash(port);
+        firmware.UpdateEvent -= add;
+        return events;
+    }
+
     private static async Task<(List<G800Firmware.UpdateMessage> events, SimulatedGauge g)> flash(byte[] image, IType portType)
     {
         var g = Gauges.G808();
-        var firmware = await G800Firmware.Make(new MemoryStream(image));
-        var events = new List<G800Firmware.UpdateMessage>();
-        firmware.UpdateEvent += (_, m) => events.Add(m);
-        await firmware.Flash(new SimulatedPort(g, portType));
-        return (events, g);
+        return (await flash(await G800Firmware.Make(new MemoryStream(image)), new SimulatedPort(g, portType)), g);
     }
 
     [Fact]
@@ -186,8 +228,10 @@ public class GaugeTests
     {
         byte[] image = new byte[5000];
         new Random(7).NextBytes(image);
+        G800Firmware firmware = await G800Firmware.Make(new MemoryStream(image));
+        SimulatedGauge g = Gauges.G808();
 
-        var (events, g) = await flash(image, IType.SERIAL);
+        var events = await flash(firmware, new SimulatedPort(g, IType.SERIAL));
 
         Assert.Equal(image, g.Flash.Skip(0x10000).Take(image.Length));
         Assert.Equal(3, g.Received.Count(l => l.StartsWith("BOOT+FLASH")));
@@ -195,6 +239,12 @@ public class GaugeTests
         Assert.Equal(1f, events.Last().Progress);
         Assert.True(events.Zip(events.Skip(1)).All(p => p.First.Progress <= p.Second.Progress));
         Assert.False(g.InBootloader);
+
+        // Flashed again, as a retry would, the same image is written and verified the same way.
+        g = Gauges.G808();
+        events = await flash(firmware, new SimulatedPort(g, IType.SERIAL));
+        Assert.Equal(image, g.Flash.Skip(0x10000).Take(image.Length));
+        Assert.Contains(events, e => e.Message.StartsWith("Firmware update successful"));
     }
 
     [Fact]
@@ -208,5 +258,10 @@ public class GaugeTests
         (events, g) = await flash(new byte[100], IType.TYPE_BLE);
         Assert.Contains(events, e => e.Message.StartsWith("Firmware update is not supported on port type: TYPE_BLE"));
         Assert.Empty(g.Received);
+
+        // A bootloader that refuses to prepare gets no start command and the update fails.
+        events = await flash(await G800Firmware.Make(new MemoryStream(new byte[100])), new ScriptedPort("VERSTR,G808Boot_1.0", "PREPARE,ERR"));
+        Assert.Contains(events, e => e.Message.StartsWith("Firmware update failed"));
+        Assert.DoesNotContain(events, e => e.Message.StartsWith("Firmware update successful"));
     }
 }
