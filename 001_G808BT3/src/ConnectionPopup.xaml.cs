@@ -66,8 +66,8 @@ public partial class ConnectionPopup : ContentView
 
     /// <summary>
     /// Shows the popup, opens the port, queries the version and builds the gauge UI.
-    /// ConnectionCompleted can fire twice on failure paths, once from the lookup branch and again
-    /// from the final else.
+    /// ConnectionCompleted fires once: from the lookup branch when the port opened, else from the
+    /// final else.
     /// </summary>
     public async System.Threading.Tasks.Task TryConnect(ISerial port)
     {
@@ -95,7 +95,7 @@ public partial class ConnectionPopup : ContentView
         openResult = await port.Open();
 
         caption.Text = port.ToString();
-        System.Threading.Thread.Sleep(100);
+        await System.Threading.Tasks.Task.Delay(100);
 
         writeLogLine(openResult.String);
 
@@ -138,7 +138,7 @@ public partial class ConnectionPopup : ContentView
         }
 
         // Gives queued log posts time to appear before the port log handler is removed.
-        System.Threading.Thread.Sleep(500);
+        await System.Threading.Tasks.Task.Delay(500);
         port.LogEvent -= Port_LogEvent;
 
         bool complete = false;
@@ -191,7 +191,7 @@ public partial class ConnectionPopup : ContentView
         } else {
             indicator.IsVisible = false;
             closeButton.IsVisible = true; // Present the button now.
-            onConnectionCompleted(new(false, null));
+            if (!openResult.Result) onConnectionCompleted(new(false, null));
             port.Close();
         }
     }

@@ -203,8 +203,8 @@ public partial class SettingsView : ContentView
 
         // Index 1 is "Fahrenheit °F" in the picker items, so true selects Fahrenheit.
         tempUnitPicker.Selected = Settings.Celcius_nFahrenheit == true ? 1 : 0;
-        // This subscription runs on every call with no matching removal, so after N calls
-        // TempUnitPicker_Clicked runs N times per click.
+        // Removed first, so the handler is attached once however often this is called.
+        tempUnitPicker.Clicked -= TempUnitPicker_Clicked;
         tempUnitPicker.Clicked += TempUnitPicker_Clicked;
 
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
@@ -35,17 +36,23 @@ public partial class TabView : ContentView
             return;
         }
 
+        // A replaced collection no longer rebuilds this view.
+        if (oldValue is ObservableCollection<TabItem> old)
+        {
+            old.CollectionChanged -= tabView.TabItems_CollectionChanged;
+        }
+
         if (newValue is ObservableCollection<TabItem> collection)
         {
             tabView.BuildTabs();
 
-            // Each assignment of a collection adds a handler that is never removed. A collection
-            // replaced earlier still rebuilds this view when it changes.
-            collection.CollectionChanged += (_, __) =>
-            {
-                tabView.BuildTabs();
-            };
+            collection.CollectionChanged += tabView.TabItems_CollectionChanged;
         }
+    }
+
+    private void TabItems_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
+    {
+        BuildTabs();
     }
 
     private void BuildTabs()
