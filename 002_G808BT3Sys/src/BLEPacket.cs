@@ -62,9 +62,9 @@ namespace G808BT3Sys
         /// </summary>
         public string getTankStatusLine(int tank)
         {
-            bool isBootloadeer = false;
-            for (int i = 0; i < BarState.Length; i++) isBootloadeer |= BarState[i] == -6;
-            IsNotInBootloader = !isBootloadeer;
+            bool isBootloader = false;
+            for (int i = 0; i < BarState.Length; i++) isBootloader |= BarState[i] == -6;
+            IsNotInBootloader = !isBootloader;
             IsExtended = IsExtended && IsNotInBootloader;
 
             // Negative bar states are exception codes and replace the whole line; only state 0

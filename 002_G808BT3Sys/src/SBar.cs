@@ -123,58 +123,58 @@ namespace G808BT3Sys
         /// </summary>
         public static string GetLevelString(int level, int calMode, int barState)
         {
-            int foo = level;
+            int scaledLevel = level;
             DisplayMode displayMode = GetDisplayMode(barState, calMode);
             switch(displayMode)
             {
                 case DisplayMode.TX:
-                    foo = level * 25;
+                    scaledLevel = level * 25;
                     break;
                 case DisplayMode.XD:
                     // This works out to about 16.67 hundredths per count, using integer steps for
                     // 1/2 and 1/6.
-                    foo = (level * 16) + (level/2) + (level/6);
+                    scaledLevel = (level * 16) + (level/2) + (level/6);
                     break;
                 case DisplayMode.X:
-                    foo = (level * 33) + (level/3);
+                    scaledLevel = (level * 33) + (level/3);
                     break;
                 case DisplayMode.HX:
-                    foo = level * 10;
+                    scaledLevel = level * 10;
                     break;
                 case DisplayMode.Mismatch:
-                    return $"* {foo} *";
+                    return $"* {scaledLevel} *";
                 default:
                     return displayMode.ToString();
             }
-            return (foo/100f).ToString("0.00")+"\"";
+            return (scaledLevel/100f).ToString("0.00")+"\"";
         }
 
         /// <summary>
         /// Scales by the calibration mode only, ignoring bar state. Modes at or beyond Invalid show
         /// raw counts with a "c" suffix.
         /// </summary>
-        public static string getLevelString2(int level, int calMode, int barState)
+        public static string getLevelStringByMode(int level, int calMode, int barState)
         {
-            int foo = level;
+            int scaledLevel = level;
             if(calMode < (int)Mode.Invalid){
                 switch((Mode)calMode)
                 {
                     case Mode.Quarter:
-                        foo = level * 25;
+                        scaledLevel = level * 25;
                         break;
                     case Mode.Sixth:
-                        foo = (level * 16) + (level/2) + (level/6);
+                        scaledLevel = (level * 16) + (level/2) + (level/6);
                         break;
                     case Mode.Third:
-                        foo = (level * 33) + (level/3);
+                        scaledLevel = (level * 33) + (level/3);
                         break;
                     case Mode.Tenth:
-                        foo = level * 10;
+                        scaledLevel = level * 10;
                         break;
                 }
-                return (foo/100f).ToString("0.00")+"\"";
+                return (scaledLevel/100f).ToString("0.00")+"\"";
             }
-            return $"{foo} c";
+            return $"{scaledLevel} c";
         }
         public enum VolumeUnits
         {
