@@ -5,9 +5,7 @@ using System.Threading.Tasks;
 using System.Threading;
 using ISerialMP;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using System.Linq;
-using System.Reflection;
 
 namespace G808BT3Sys
 {
@@ -37,14 +35,14 @@ namespace G808BT3Sys
         {
             // Posting to the captured context lets UI handlers run on the thread that created the
             // gauge, not the polling task.
-            oc?.Post(s => LogMessage?.Invoke(this, message),null);
+            context?.Post(s => LogMessage?.Invoke(this, message),null);
         }   
 
         /// <summary>
         /// When constructed off a UI thread there is no current context, and the default one posts
         /// to the thread pool.
         /// </summary>
-        protected SynchronizationContext oc = SynchronizationContext.Current ?? new SynchronizationContext();
+        protected SynchronizationContext context = SynchronizationContext.Current ?? new SynchronizationContext();
 
         public Pointer<int> SaveKey { get; set; }
         public int SerialNumber { get; protected set; }
@@ -65,7 +63,7 @@ namespace G808BT3Sys
         public event EventHandler<RTPacketV1>? RTUpdateReceived;
         protected void onRTUpdateReceived(RTPacketV1 packet)
         {
-            oc?.Post(s => RTUpdateReceived?.Invoke(this, packet), null);
+            context?.Post(s => RTUpdateReceived?.Invoke(this, packet), null);
         }
 
         /// <summary>
@@ -152,7 +150,7 @@ namespace G808BT3Sys
                                 SettingsBackup = Settings.Clone();
                                 // Polling only starts after the configuration is known, because RT
                                 // packet parsing depends on Channels.
-                                onlineMethod();
+                                startPolling();
                                 return true;
                             }catch(Exception ex){
                                 onLogMessage(ex.Message+Environment.NewLine);
@@ -607,7 +605,7 @@ namespace G808BT3Sys
         /// Starts the background poll loop once. It issues a status request every 500 ms, or at
         /// once when forced, and honours skipUpdate after a late reply.
         /// </summary>
-        protected void onlineMethod()
+        protected void startPolling()
         {
             if(!online)
             {
