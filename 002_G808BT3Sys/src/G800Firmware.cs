@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using G808BT3Sys;
 
 namespace G808BT3Sys
 {
@@ -117,7 +116,7 @@ namespace G808BT3Sys
         protected void writeLog(string text)
         {
           // Reports progress as a fraction of the total steps, so events carry values from 0 to 1.
-          float p = (float)progress / (float)wholeProgress;
+          float p = (float)progress / wholeProgress;
           UpdateEvent?.Invoke(this, new UpdateMessage(text, p));
         }
 
@@ -142,7 +141,7 @@ namespace G808BT3Sys
                     ISerialMP.OperationResult resp;
                     // Tells the bootloader how many progress steps follow; the count sent excludes
                     // one step.
-                    resp = await port.ReadLine($"BOOT+PREPARE,{wholeProgress-1}\r", (uint)1000);
+                    resp = await port.ReadLine($"BOOT+PREPARE,{wholeProgress-1}\r", 1000);
                     if (resp.Result)
                     {
                         progress++;
@@ -180,7 +179,7 @@ namespace G808BT3Sys
                                     sliceLine.AddByteBuffer(bframe);
                                     pline = sliceLine.ToString();
                                     
-                                    resp = await port.ReadLine(pline, (uint)1000);
+                                    resp = await port.ReadLine(pline, 1000);
                                     if (resp.Result)
                                     {
                                         
@@ -212,7 +211,7 @@ namespace G808BT3Sys
                                     flashLine.AddByteBuffer(bframe);
                                     pline = flashLine.ToString();
                                     
-                                    resp = await port.ReadLine(pline, (uint)1000);
+                                    resp = await port.ReadLine(pline, 1000);
                                     if (resp.Result)
                                     {
                                         progress++;
@@ -261,7 +260,7 @@ namespace G808BT3Sys
                         {
                             // The reply to the start command is optional; success is reported even
                             // if the device sends nothing back in 250 ms.
-                            resp = await port.ReadLine($"BOOT+MAINAPP\r", (uint)250);
+                            resp = await port.ReadLine($"BOOT+MAINAPP\r", 250);
 
                             writeLog($"Firmware update successful\r");
                             if (resp.Result)
@@ -297,26 +296,26 @@ namespace G808BT3Sys
           if (port.Type == ISerialMP.IType.SERIAL)
           {
             //we shall always assume we are in the main application... we will check 
-            ISerialMP.ByteBuffer packet = await port.ReadPacket("AT+VERSTR?\r", (uint)500);
+            ISerialMP.ByteBuffer packet = await port.ReadPacket("AT+VERSTR?\r", 500);
             if (packet.Count > 0)
             {
-              string sinf = packet.ToString();
-              writeLog(sinf);
-              string[] davers = sinf.Split(',');
-              if (davers.Length > 1)
+              string versionReply = packet.ToString();
+              writeLog(versionReply);
+              string[] versionFields = versionReply.Split(',');
+              if (versionFields.Length > 1)
               {
                 // The second comma field of the version reply names the running image; a "Boot"
                 // suffix means the bootloader.
-                if (davers[1].Contains("G812Boot") || davers[1].Contains("G808Boot"))
+                if (versionFields[1].Contains("G812Boot") || versionFields[1].Contains("G808Boot"))
                 {
                   return true;
                 }
               }
 
 
-              if (davers.Length > 1)
+              if (versionFields.Length > 1)
               {
-                if (davers[1].Contains("G812") || davers[1].Contains("G808"))
+                if (versionFields[1].Contains("G812") || versionFields[1].Contains("G808"))
                 {
                   //previos firmware should respond to this command with a firmware rev - we will interpret this as an indicator of a G81X will the ability to enter the bootloader
                   //we will invoke the bootloader now
@@ -328,13 +327,13 @@ namespace G808BT3Sys
                     // Waits for the device to restart into its bootloader before asking for its
                     // version again.
                     Thread.Sleep(500);
-                    packet = await port.ReadPacket("AT+VERSTR?\r", (uint)500);
-                    sinf = packet.ToString();
-                    writeLog(sinf);
-                    davers = sinf.Split(',');
-                    if (davers.Length > 1)
+                    packet = await port.ReadPacket("AT+VERSTR?\r", 500);
+                    versionReply = packet.ToString();
+                    writeLog(versionReply);
+                    versionFields = versionReply.Split(',');
+                    if (versionFields.Length > 1)
                     {
-                      if (davers[1].Contains("G812Boot") || davers[1].Contains("G808Boot"))
+                      if (versionFields[1].Contains("G812Boot") || versionFields[1].Contains("G808Boot"))
                       {
                         writeLogLine("Booloader On");
                         return true;
@@ -353,24 +352,24 @@ namespace G808BT3Sys
           else if (port.Type == ISerialMP.IType.HID)
           {
             //we shall always assume we are in the main application... we will check 
-            ISerialMP.ByteBuffer packet = await port.ReadPacket("AT+VERSTR?\r", (uint)500);
+            ISerialMP.ByteBuffer packet = await port.ReadPacket("AT+VERSTR?\r", 500);
             if (packet.Count > 0)
             {
-              string sinf = packet.ToString();
-              writeLog(sinf);
-              string[] davers = sinf.Split(',');
-              if (davers.Length > 1)
+              string versionReply = packet.ToString();
+              writeLog(versionReply);
+              string[] versionFields = versionReply.Split(',');
+              if (versionFields.Length > 1)
               {
-                if (davers[1].Contains("G812Boot") || davers[1].Contains("G808Boot"))
+                if (versionFields[1].Contains("G812Boot") || versionFields[1].Contains("G808Boot"))
                 {
                   return true;
                 }
               }
 
 
-              if (davers.Length > 1)
+              if (versionFields.Length > 1)
               {
-                if (davers[1].Contains("G812") || davers[1].Contains("G808"))
+                if (versionFields[1].Contains("G812") || versionFields[1].Contains("G808"))
                 {
                   //previos firmware should respond to this command with a firmware rev - we will interpret this as an indicator of a G08X will the ability to enter the bootloader
                   //we will invoke the bootloader now
@@ -385,13 +384,13 @@ namespace G808BT3Sys
                     await port.Open();
                     if(port.IsOpen)
                     {
-                      packet = await port.ReadPacket("AT+VERSTR?\r", (uint)500);
-                      sinf = packet.ToString();
-                      writeLog(sinf);
-                      davers = sinf.Split(',');
-                      if (davers.Length > 1)
+                      packet = await port.ReadPacket("AT+VERSTR?\r", 500);
+                      versionReply = packet.ToString();
+                      writeLog(versionReply);
+                      versionFields = versionReply.Split(',');
+                      if (versionFields.Length > 1)
                       {
-                        if (davers[1].Contains("G812Boot") || davers[1].Contains("G808Boot"))
+                        if (versionFields[1].Contains("G812Boot") || versionFields[1].Contains("G808Boot"))
                         {
                           writeLogLine("Booloader On");
                           return true;
