@@ -52,21 +52,21 @@ public class RTPacketV1
         ResetVolume = b.GetFloat();
         WarningVolume = b.GetFloat();
         OverflowVolume = b.GetFloat();
-        byte bb = b.GetUInt8();
+        byte unitAndTank = b.GetUInt8();
         // Bit 7 is the temperature unit flag and the low 7 bits are the selected tank.
-        Celsius_nFahrenheit = Convert.ToBoolean(bb & 0x80);
-        SelectedTankRemote = (bb & 0x7F);
-        int ab = b.GetUInt8();
+        Celsius_nFahrenheit = Convert.ToBoolean(unitAndTank & 0x80);
+        SelectedTankRemote = (unitAndTank & 0x7F);
+        int alarmBits = b.GetUInt8();
         AvailableLogs = b.GetUInt16();
 
-        RiseAlarm_SS = Convert.ToBoolean(ab & 0x01);
-        WarningAlarm_Horn = Convert.ToBoolean(ab & 0x02);
-        OverflowAlarm_SS = Convert.ToBoolean(ab & 0x04);
-        TemperatureAlarm_SS = Convert.ToBoolean(ab & 0x08);
-        RiseAlarm_SS_Selected = Convert.ToBoolean(ab & 0x10);
-        WarningAlarm_Horn_Selected = Convert.ToBoolean(ab & 0x20);
-        OverflowAlarm_SS_Selected = Convert.ToBoolean(ab & 0x40);
-        TemperatureAlarm_SS_Selected = Convert.ToBoolean(ab & 0x80);
+        RiseAlarm_SS = Convert.ToBoolean(alarmBits & 0x01);
+        WarningAlarm_Horn = Convert.ToBoolean(alarmBits & 0x02);
+        OverflowAlarm_SS = Convert.ToBoolean(alarmBits & 0x04);
+        TemperatureAlarm_SS = Convert.ToBoolean(alarmBits & 0x08);
+        RiseAlarm_SS_Selected = Convert.ToBoolean(alarmBits & 0x10);
+        WarningAlarm_Horn_Selected = Convert.ToBoolean(alarmBits & 0x20);
+        OverflowAlarm_SS_Selected = Convert.ToBoolean(alarmBits & 0x40);
+        TemperatureAlarm_SS_Selected = Convert.ToBoolean(alarmBits & 0x80);
 
         Channels = channels;
         Volume = new float[channels];
@@ -80,22 +80,22 @@ public class RTPacketV1
 
         for(int i = 0; i < Channels; i++)
         {
-            float ff = b.GetFloat();
+            float volume = b.GetFloat();
             // Volumes of -1 or below are fault codes, copied into BarState as SBar.State values.
             // BarState stays 0 for normal readings.
-            if(ff > -1)
+            if(volume > -1)
             {
-                Volume[i] = ff;
+                Volume[i] = volume;
             }else{
-                Volume[i] = ff;
-                BarState[i] = (int)ff;
+                Volume[i] = volume;
+                BarState[i] = (int)volume;
             }
             
-            byte cc = b.GetUInt8();
-            calModes[i] =  cc & 0x0F;
+            byte modeAndUnits = b.GetUInt8();
+            calModes[i] =  modeAndUnits & 0x0F;
             // The low nibble is the calibration mode and the high nibble is the SBar.VolumeUnits
             // value.
-            VolumeUnits[i] = cc >> 4;
+            VolumeUnits[i] = modeAndUnits >> 4;
         }
         // SelectedTankRemote comes straight from the packet; a value of Channels or more throws
         // here.
@@ -109,7 +109,7 @@ public class RTPacketV1
                 StringBuilder sb = new StringBuilder();
                 sb.Append(volume.ToString("0.000"));
                 sb.Append(" ");
-                sb.Append((SBar.VolumeUnits)VolumeUnits[channel]).ToString();
+                sb.Append((SBar.VolumeUnits)VolumeUnits[channel]);
                 return sb.ToString();
             }else{
                 return SBar.GetExceptionString(BarState[channel]);
@@ -128,7 +128,7 @@ public class RTPacketV1
                 StringBuilder string_builder = new StringBuilder();
                    string_builder.Append(volume.ToString("0.000"));
                    string_builder.Append(" ");
-                   string_builder.Append((SBar.VolumeUnits)VolumeUnits[channel]).ToString();
+                   string_builder.Append((SBar.VolumeUnits)VolumeUnits[channel]);
                 return string_builder.ToString();
             }else{
                 return SBar.GetExceptionString(BarState[channel]);
@@ -156,7 +156,7 @@ public class RTPacketV1
                 info.Append($"[Tank {channel+1}] ");
                 info.Append(Volume[channel].ToString("0.000"));
                 info.Append(" ");
-                info.Append((SBar.VolumeUnits)VolumeUnits[channel]).ToString();
+                info.Append((SBar.VolumeUnits)VolumeUnits[channel]);
                 info.Append(" (");
                 info.Append(SBar.GetLevelString(Level_Selected, LevelMode_Selected, BarState_Selected));
                 info.Append(")");
