@@ -119,7 +119,7 @@ namespace G808BT3Sys
             if ((data_.Length >= 21) && (data_[0] < Volume.Length / 2))
             {
                 ByteBuffer buffer = new ByteBuffer(data_);
-                packetId = (int)buffer[0];
+                packetId = buffer[0];
                 int idx = packetId * 2;
                 // Any packet other than id 0 means the device reports more than the first two
                 // tanks.
@@ -127,31 +127,27 @@ namespace G808BT3Sys
                 // Drops the id byte so the payload offsets below start at 0: volumes at 0 and 4,
                 // level words at 8 and 12, serial and flags at 16.
                 buffer.RemoveAt(0);
-                float[] volData = { buffer.GetFloat(0), buffer.GetFloat(4) };
-                Volume[idx] = volData[0];
-                Volume[idx + 1] = volData[1];
+                Volume[idx] = buffer.GetFloat(0);
+                Volume[idx + 1] = buffer.GetFloat(4);
                 int levnbarL = buffer.GetInt32(8);
                 int levnbarR = buffer.GetInt32(12);
                 // Each level word, low bit first: level in bits 0-9, bar state in bits 11-14,
                 // level mode in bits 15-16, temperature in bits 17-31.
-                int[] levData = ([(levnbarL & 0x03FF), (levnbarR & 0x03FF)]);
-                Level[idx] = (levData[0]);
-                Level[idx + 1] = (levData[1]);
+                Level[idx] = levnbarL & 0x03FF;
+                Level[idx + 1] = levnbarR & 0x03FF;
                 levnbarL >>= 11; levnbarR >>= 11;
-                int[] barStates = ([(levnbarL & 0x000F), (levnbarR & 0x000F)]);
-                uint barState = (uint)barStates[0];
+                uint barState = (uint)(levnbarL & 0x000F);
                 // Sign-extends the 4-bit bar state, so raw 0xA becomes -6 and 0x7 stays 7.
                 barState |= ((barState & 0x8u) != 0) ? 0xFFFFFFF0u : 0u;
                 BarState[idx] = (int)barState;
-                barState = (uint)barStates[1];
+                barState = (uint)(levnbarR & 0x000F);
                 barState |= ((barState & 0x8u) != 0) ? 0xFFFFFFF0u : 0u;
                 BarState[idx + 1] = (int)barState;
                 levnbarL >>= 4; levnbarR >>= 4;
-                int[] lvlModes = ([(levnbarL & 0x0003), (levnbarR & 0x0003)]);
-                LevelMode[idx] = (lvlModes[0]);
-                LevelMode[idx + 1] = (lvlModes[1]);
+                LevelMode[idx] = levnbarL & 0x0003;
+                LevelMode[idx + 1] = levnbarR & 0x0003;
                 levnbarL >>= 2; levnbarR >>= 2;
-                int[] temps = ([(levnbarL & 0x7fff), (levnbarR & 0x7fff), 0, 0, 0, 0, 0, 0]);
+                int[] temps = [levnbarL & 0x7fff, levnbarR & 0x7fff];
                 uint temp = (uint)temps[0];
                 // Sign-extends the 15-bit temperature. For example, raw 0x7F9C becomes -100, which
                 // the division below turns into -1.00.
@@ -173,12 +169,10 @@ namespace G808BT3Sys
                 BLEFlag = Convert.ToBoolean(serNflags & 0x00800000);
                 TemperatureAlarm = Convert.ToBoolean(serNflags & 0x01000000);
                 Celsius_nFahrenheit = Convert.ToBoolean(serNflags & 0x02000000);
-                // The long mask keeps 0xE0000000 from being read as a negative int. Because
-                // serNflags is an int, a set bit 31 still shifts in ones, so the byte cast is what
-                // trims the value to 0-7.
-                byte[] mVolUnits = ([(byte)((serNflags & 0x1C000000) >> 26), (byte)((serNflags & 0xE0000000L) >> 29), 0, 0, 0, 0, 0, 0]);
-                VolUnits[idx] = mVolUnits[0];
-                VolUnits[idx + 1] = mVolUnits[1];
+                // The long mask keeps 0xE0000000 from being read as a negative int, so the shifted
+                // unit code stays within 0-7.
+                VolUnits[idx] = (byte)((serNflags & 0x1C000000) >> 26);
+                VolUnits[idx + 1] = (byte)((serNflags & 0xE0000000L) >> 29);
                 IsValid = true;
             }
         }
