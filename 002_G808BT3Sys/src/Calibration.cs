@@ -29,7 +29,6 @@ namespace G808BT3Sys
 
             public CHeader()
             {
-                return;
             }
         }
 

@@ -49,23 +49,15 @@ namespace G808BT3Sys
         public UIRecord(UniversalDeviceRecord r)
         {
             DeviceRecord = r;
+            if (DeviceRecord is ISerialMP.Interop.NativeBLE.DeviceRecord bleRecord)
             {
-                ISerialMP.Interop.NativeBLE.DeviceRecord r1 = DeviceRecord as ISerialMP.Interop.NativeBLE.DeviceRecord;
-
-                if (r1 != null)
-                {
-                    BLEPacket = new BLEPacket(r1.ManufacturerData.ToArray());
-                    return;
-                }
+                BLEPacket = new BLEPacket(bleRecord.ManufacturerData.ToArray());
+                return;
             }
+            if (DeviceRecord is ISerialMP.Interop.NativeHID.DeviceRecord hidRecord)
             {
-                ISerialMP.Interop.NativeHID.DeviceRecord r1 = DeviceRecord as ISerialMP.Interop.NativeHID.DeviceRecord;
-
-                if (r1 != null)
-                {
-                    BLEPacket = new BLEPacket(r1.Description);
-                    return;
-                }
+                BLEPacket = new BLEPacket(hidRecord.Description);
+                return;
             }
 
             BLEPacket = new BLEPacket(new byte[0]);

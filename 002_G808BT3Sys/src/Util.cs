@@ -11,7 +11,6 @@ namespace G808BT3Sys
         /// </summary>
         public static UInt32 CRC32(byte[] data, UInt32 poly, UInt32 firstCRC)
         {
-            UInt32 ethernetPoly = poly;
             UInt32 crc = firstCRC;
 
             foreach (byte b in data)
@@ -21,7 +20,7 @@ namespace G808BT3Sys
                 for (int i = 0; i < 8; i++)
                 {
                     if ((crc & 0x80000000) != 0)
-                        crc = (crc << 1) ^ ethernetPoly;
+                        crc = (crc << 1) ^ poly;
                     else
                         crc <<= 1;
                 }
