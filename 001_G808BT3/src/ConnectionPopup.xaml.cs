@@ -30,7 +30,7 @@ public partial class ConnectionPopup : ContentView
     }
 
     // A 'synchronization context' is a UI concept to allow multiple thread to modify UI object safely.
-    System.Threading.SynchronizationContext oc = SynchronizationContext.Current ?? new SynchronizationContext();
+    System.Threading.SynchronizationContext context = SynchronizationContext.Current ?? new SynchronizationContext();
 
     /// <summary>
     /// Throws if the owner page is null, because every popup show and close goes through it. The
@@ -230,7 +230,7 @@ public partial class ConnectionPopup : ContentView
     protected void writeLog(string text) {
         // Posted to the captured context so log text from port callbacks updates the label on the
         // UI thread.
-        oc.Post(s => {
+        context.Post(s => {
             log.Text += text;
         }, null);
     }

@@ -26,7 +26,7 @@ public partial class DevicePicker : ContentView
     /// volatile so the poll sees the write.
     /// </summary>
     private volatile bool stopping = false;
-    private readonly SynchronizationContext oc = SynchronizationContext.Current ?? new();
+    private readonly SynchronizationContext context = SynchronizationContext.Current ?? new();
     /// <summary>
     /// The one record currently expanded; every selection path clears its IsSelected before marking
     /// the new one, so at most one entry shows buttons.
@@ -35,15 +35,15 @@ public partial class DevicePicker : ContentView
     protected ObservableCollection<UIRecord> devices = new();
 
     public event EventHandler<UIRecord>? DeviceSelectedToConnect;
-    protected void OnDeviceSelectedToConnect(UIRecord tuple)
+    protected void OnDeviceSelectedToConnect(UIRecord record)
     {   // may be called from a driver thread, so marshall to the UI thread
         MainThread.InvokeOnMainThreadAsync(() =>
         {
-            DeviceSelectedToConnect?.Invoke(this, tuple);
+            DeviceSelectedToConnect?.Invoke(this, record);
         });
     }
     public event EventHandler<UIRecord>? DeviceSelectedToUpdate;
-    protected void OnDeviceSelectedToUpdate(UIRecord tuple) => DeviceSelectedToUpdate?.Invoke(this, tuple);
+    protected void OnDeviceSelectedToUpdate(UIRecord record) => DeviceSelectedToUpdate?.Invoke(this, record);
 
     public DevicePicker()
     {
@@ -195,16 +195,16 @@ public partial class DevicePicker : ContentView
         {
             if (border.Parent is ViewCell cellParent)
             {
-                if (cellParent.BindingContext is UIRecord parent)
+                if (cellParent.BindingContext is UIRecord record)
                 {
-                    if (pastRecord != parent)
+                    if (pastRecord != record)
                     {
                         if (pastRecord != null)
                         {
                             pastRecord.IsSelected = false;
                         }
-                        parent.IsSelected = true;
-                        pastRecord = parent;
+                        record.IsSelected = true;
+                        pastRecord = record;
                         if (OperatingSystem.IsIOS())
                         {
                             // The cell's height changes when its details become visible, and this
@@ -220,9 +220,9 @@ public partial class DevicePicker : ContentView
     {
         if (sender is Button button)
         {
-            if (button.BindingContext is UIRecord parent)
+            if (button.BindingContext is UIRecord record)
             {
-                OnDeviceSelectedToConnect(parent);
+                OnDeviceSelectedToConnect(record);
             }
         }
     }
@@ -235,9 +235,9 @@ public partial class DevicePicker : ContentView
     {
         if (sender is Button button)
         {
-            if (button.BindingContext is UIRecord parent)
+            if (button.BindingContext is UIRecord record)
             {
-                 OnDeviceSelectedToUpdate(parent);
+                 OnDeviceSelectedToUpdate(record);
             }
         }
     }

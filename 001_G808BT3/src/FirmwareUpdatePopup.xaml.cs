@@ -12,7 +12,7 @@ public partial class FirmwareUpdatePopup : ContentView
 {
     private readonly Page owner;
     private readonly UIRecord record;
-    private readonly SynchronizationContext oc = SynchronizationContext.Current ?? new SynchronizationContext();
+    private readonly SynchronizationContext context = SynchronizationContext.Current ?? new SynchronizationContext();
 
     public FirmwareUpdatePopup(Page owner, UIRecord record)
     {
@@ -51,7 +51,7 @@ public partial class FirmwareUpdatePopup : ContentView
     private void Firmware_UpdateEvent(object? sender, G800Firmware.UpdateMessage e)
     {
         // Raised on the flashing task; the view is updated on the UI thread.
-        oc.Post(_ =>
+        context.Post(_ =>
         {
             log.Text += e.Message;
             progress.Progress = e.Progress;

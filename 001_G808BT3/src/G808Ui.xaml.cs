@@ -38,7 +38,7 @@ public partial class G808Ui : ContentView, IGauge
     /// and 2 and each spans two columns, so two tanks share a row. Only six entries exist, so
     /// Gauge.Channels must not exceed 6.
     /// </summary>
-    static readonly byte[] grid_i = { 0, 2, 0, 2, 0, 2 };
+    static readonly byte[] tankColumns = { 0, 2, 0, 2, 0, 2 };
 
     public G808Ui(G800Gauge gauge_, G800CalUi calui_, G800LogUi logui_)
     {
@@ -208,19 +208,19 @@ public partial class G808Ui : ContentView, IGauge
     private void G808Ui_Loaded(object? sender, EventArgs e)
     {
         // make tanks
-        int i1 = 1;	
+        int row = 1;	
         for (int i = 0; i < Gauge.Channels; i++)
         {
-            byte i0 = grid_i[i];
+            byte column = tankColumns[i];
             // Tank IDs are 1-based, while Gauge.SelectedTankPointer is 0-based.
             TankUI tank = new TankUI(i + 1);
             tanks.Add(tank);
-            stateLayout.Add(tank, i0, i1);
+            stateLayout.Add(tank, column, row);
             stateLayout.SetColumnSpan(tank, 2);
             tank.Tapped += Tank_Tapped;
-            if(i0 > 0)
+            if(column > 0)
             {
-                i1++;
+                row++;
             }
         }
         // Gauge.SelectedTankPointer must index a tank that was just built.

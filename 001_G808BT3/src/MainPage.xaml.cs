@@ -117,15 +117,15 @@ namespace G808BT3
         private async void DevicePicker_DeviceSelected(object sender, UIRecord record)
         {
             var port = record.DeviceRecord.MakePort;
-            var p    = new ConnectionPopup(this, port);
+            var popup = new ConnectionPopup(this, port);
             // Only a gauge that is also a ContentView is shown; a successful result of any other
             // type is dropped, and scanning does not restart.
-            p.ConnectionCompleted += (o, result) => {
+            popup.ConnectionCompleted += (o, result) => {
                 if (result.Item1 == true)
                 {
                     switch (result.Item2)
                     {
-                    case ContentView val0:
+                    case ContentView gaugeView:
                         gauge = result.Item2;
                         // The gauge shares the same saveKey Pointer, so later keypad changes reach
                         // it without reassigning.
@@ -134,7 +134,7 @@ namespace G808BT3
                         if (record.PortType == ISerialMP.IType.RFHub)
                             keyButton.IsVisible = true;
 
-                        contentHolder.Add (val0);
+                        contentHolder.Add (gaugeView);
                         break;
                     }
                 }
@@ -144,7 +144,7 @@ namespace G808BT3
 
             await devicePicker.Stop();
 
-            await p.TryConnect (port);
+            await popup.TryConnect (port);
         }
 
         private void Sys_ConnectionClosed(object? sender, EventArgs e)
@@ -154,12 +154,12 @@ namespace G808BT3
             case IGauge thisGauge:
                 switch (thisGauge)
                 {
-                case ContentView val0:
+                case ContentView gaugeView:
                     keyButton.IsVisible = false;
                     // Unhooks the handler before the view is removed, so a gauge that has been
                     // closed does not stay subscribed to this page.
                     thisGauge.ConnectionClosed -= Sys_ConnectionClosed;
-                    contentHolder.Remove (val0);
+                    contentHolder.Remove (gaugeView);
                     devicePicker.StartScanning (Native);
                     break;
                 }

@@ -14,10 +14,8 @@ namespace G808BT3
             // yields the light BLE icon.
             string icon = "ble_logo.png";
 
-            if (value is IType)
+            if (value is IType it)
             {
-                IType it = (IType)value;
-
                 // If Application.Current is null the comparison is false and light icons are used.
                 bool isDark = Microsoft.Maui.Controls.Application.Current?.PlatformAppTheme == AppTheme.Dark;
 

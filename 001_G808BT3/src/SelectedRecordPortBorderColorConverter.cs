@@ -6,10 +6,8 @@ namespace G808BT3
         {
             SolidColorBrush ret = Brush.Gray;
 
-            if (value is bool)
+            if (value is bool b)
             {
-                bool b = (bool)value;
-
                 // The null-forgiving operator means a missing Application.Current throws here.
                 if (Application.Current!.PlatformAppTheme == AppTheme.Dark)
                 {

@@ -15,13 +15,13 @@ public partial class WinMainPage : ContentPage
     {
         // The page cannot work without the native serial service, so a missing registration fails
         // construction instead of surfacing later.
-        var temp = Microsoft.Maui.IPlatformApplication.Current.Services.GetService<ISerialMP.Interop.INative>();
-        if (temp == null)
+        var service = Microsoft.Maui.IPlatformApplication.Current.Services.GetService<ISerialMP.Interop.INative>();
+        if (service == null)
         {
             throw new ArgumentNullException("No native interface available");
         }
 
-        native = temp;
+        native = service;
 
         // Runs after the service check, so no controls are built when construction throws.
         InitializeComponent();
