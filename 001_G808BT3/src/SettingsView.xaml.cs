@@ -68,7 +68,7 @@ public partial class SettingsView : ContentView
 
     private void TempUnitPicker_Clicked(object sender, EventArgs e)
     {
-        Settings.Celsius_nFahrenheit = tempUnitPicker.Selected == 1;
+        Settings.Celcius_nFahrenheit = tempUnitPicker.Selected == 1;
     }
 
     /// <summary>
@@ -202,7 +202,7 @@ public partial class SettingsView : ContentView
         temperatureSlider.ValueChanged += TemperatureSlider_ValueChanged;
 
         // Index 1 is "Fahrenheit °F" in the picker items, so true selects Fahrenheit.
-        tempUnitPicker.Selected = Settings.Celsius_nFahrenheit == true ? 1 : 0;
+        tempUnitPicker.Selected = Settings.Celcius_nFahrenheit == true ? 1 : 0;
         // Removed first, so the handler is attached once however often this is called.
         tempUnitPicker.Clicked -= TempUnitPicker_Clicked;
         tempUnitPicker.Clicked += TempUnitPicker_Clicked;

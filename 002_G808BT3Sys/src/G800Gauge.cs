@@ -126,7 +126,7 @@ namespace G808BT3Sys
                                 int tempSetting = b.GetUInt8();
                                 Settings = new SettingsStruct(Channels);
                                 //Low 4 bits are the temp mode
-                                Settings.Celsius_nFahrenheit = Convert.ToBoolean(tempSetting & 0xF);
+                                Settings.Celcius_nFahrenheit = Convert.ToBoolean(tempSetting & 0xF);
                                 //High 4 bits are the selected tank
                                 SelectedTankPointer = tempSetting >> 4;
                                 // A tank index of Channels or above falls back to 0.
@@ -195,7 +195,7 @@ namespace G808BT3Sys
             ByteBuffer req = new ByteBuffer("AT+CFG,");
             ByteBuffer data = new ByteBuffer();
             data.AddUInt16((ushort)SaveKey.Value);
-            data.Add((byte)(Settings.Celsius_nFahrenheit? 1: 0));
+            data.Add((byte)(Settings.Celcius_nFahrenheit? 1: 0));
             data.Add((byte)Channels);
             for(int i =0; i < Channels; i++)
             {

@@ -8,7 +8,7 @@ namespace G808BT3Sys
     /// </summary>
     public class SettingsStruct
     {
-        public bool Celsius_nFahrenheit { get; set; }
+        public bool Celcius_nFahrenheit { get; set; }
         public AlarmsStruct[] Alarms { get; set; }
         public bool[] ResetEdgeAbove { get; set; }
         public bool[] WarningEdgeAbove { get; set; }
@@ -116,7 +116,7 @@ namespace G808BT3Sys
         /// </summary>
         public SettingsStruct()
         {
-            Celsius_nFahrenheit = false;
+            Celcius_nFahrenheit = false;
             Alarms = new AlarmsStruct[0];
             ResetEdgeAbove = new bool[0];
             WarningEdgeAbove = new bool[0];
@@ -129,7 +129,7 @@ namespace G808BT3Sys
         /// </summary>
         public SettingsStruct(int channels)
         {
-            Celsius_nFahrenheit = false;
+            Celcius_nFahrenheit = false;
             Alarms = new AlarmsStruct[channels];
             for (int i = 0; i < channels; i++)
             {
@@ -149,7 +149,7 @@ namespace G808BT3Sys
         {
             SettingsStruct result = new SettingsStruct(Alarms.Length);
 
-            result.Celsius_nFahrenheit = Celsius_nFahrenheit;
+            result.Celcius_nFahrenheit = Celcius_nFahrenheit;
             for (int i = 0; i < Alarms.Length; i++)
             {
                 result.Alarms[i].Reset = Alarms[i].Reset;
@@ -175,7 +175,7 @@ namespace G808BT3Sys
         /// </summary>
         public void Import(SettingsStruct s)
         {
-            Celsius_nFahrenheit = s.Celsius_nFahrenheit;
+            Celcius_nFahrenheit = s.Celcius_nFahrenheit;
             Alarms = new AlarmsStruct[s.Alarms.Length];
             ResetEdgeAbove = new bool[s.Alarms.Length];
             WarningEdgeAbove = new bool[s.Alarms.Length];

@@ -28,7 +28,7 @@ public class GaugeTests
         Assert.True(await session.Open());
         Assert.Equal("G808 1.0.0", session.Version);
         Assert.Equal(2, session.Channels);
-        Assert.True(session.Settings.Celsius_nFahrenheit);
+        Assert.True(session.Settings.Celcius_nFahrenheit);
         Assert.Equal(1, session.SelectedTankPointer);
         Assert.Equal(808, session.SerialNumber);
         Assert.Equal([50, 700, 900, -500], new[] { session.Settings.Alarms[0].Reset, session.Settings.Alarms[0].Warning, session.Settings.Alarms[0].Overflow, session.Settings.Alarms[0].Temperature });
@@ -105,7 +105,7 @@ public class GaugeTests
         session.Settings.Alarms[1].Warning = 777;
         session.Settings.Alarms[1].Temperature = -1200;
         session.Settings.WarningEdgeAbove[1] = false;
-        session.Settings.Celsius_nFahrenheit = true;
+        session.Settings.Celcius_nFahrenheit = true;
         session.SaveKey.Value = 0x00FF;
 
         Assert.Equal("CFG,OK", await session.SaveSettings());

@@ -145,7 +145,7 @@ public class ScreenTests
             Press(settings.FindByName<Button>("temperatureButton"));
             Press(settings.FindByName<PickerButton2>("tempUnitPicker"));
 
-            Assert.Equal((123, 456, false, true), (ui.Gauge.Settings.Alarms[0].Reset, ui.Gauge.Settings.Alarms[0].Warning, ui.Gauge.Settings.WarningEdgeAbove[0], ui.Gauge.Settings.Celsius_nFahrenheit));
+            Assert.Equal((123, 456, false, true), (ui.Gauge.Settings.Alarms[0].Reset, ui.Gauge.Settings.Alarms[0].Warning, ui.Gauge.Settings.WarningEdgeAbove[0], ui.Gauge.Settings.Celcius_nFahrenheit));
             await Wait.Until(() => g.Pointers[0] == 123 && g.Pointers[1] == 456 && g.OverrideCounts[3] == 1);
             int polls = g.Received.Count;
             await Wait.Until(() => g.Received.Count > polls + 1);
