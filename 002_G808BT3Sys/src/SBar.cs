@@ -153,7 +153,7 @@ namespace G808BT3Sys
         /// Scales by the calibration mode only, ignoring bar state. Modes at or beyond Invalid show
         /// raw counts with a "c" suffix.
         /// </summary>
-        public static string getLevelStringByMode(int level, int calMode, int barState)
+        public static string getLevelString2(int level, int calMode, int barState)
         {
             int scaledLevel = level;
             if(calMode < (int)Mode.Invalid){

@@ -87,8 +87,8 @@ public class LibraryTests
         Assert.Equal("CalOoR", SBar.GetLevelString(5, 4, 0));
         Assert.Equal(SBar.DisplayMode.XD, SBar.GetDisplayMode(2, 1));
 
-        Assert.Equal("1.00\"", SBar.getLevelStringByMode(6, (int)SBar.Mode.Sixth, 0));
-        Assert.Equal("7 c", SBar.getLevelStringByMode(7, (int)SBar.Mode.Invalid, 0));
+        Assert.Equal("1.00\"", SBar.getLevelString2(6, (int)SBar.Mode.Sixth, 0));
+        Assert.Equal("7 c", SBar.getLevelString2(7, (int)SBar.Mode.Invalid, 0));
 
         Assert.Equal("Sun", SBar.GetExceptionString(-3));
         Assert.Equal("NaE", SBar.GetExceptionString(-7));
