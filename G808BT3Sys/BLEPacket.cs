@@ -63,7 +63,7 @@ namespace G808BT3Sys
         public string getTankStatusLine(int tank)
         {
             bool isBootloader = false;
-            for (int i = 0; i < BarState.Length; i++) isBootloader |= BarState[i] == -6;
+            for (int i = 0; i < BarState.Length; i++) isBootloader |= BarState[i] == (int)SBar.State.Bootloader;
             IsNotInBootloader = !isBootloader;
             IsExtended = IsExtended && IsNotInBootloader;
 
