@@ -182,7 +182,7 @@ public partial class SettingsView : ContentView
         shutdownSlider.Value = alarmPointers.Overflow;
         // The stored value is divided by 100 back into whole slider degrees, so 2550 becomes 25
         // and any fraction is dropped.
-        temperatureSlider.Value = (int)(alarmPointers.Temperature / 100);
+        temperatureSlider.Value = alarmPointers.Temperature / 100;
 
         resetSlider.SetAboveEdge(Settings.ResetEdgeAbove[WorkingIndex]);
         warningSlider.SetAboveEdge(Settings.WarningEdgeAbove[WorkingIndex]);
